@@ -162,7 +162,7 @@ public static class HitchSystems
         else
         {
             // Removes only the timing patches; the plugin's other patches stay.
-            harmony.UnpatchSelf();
+            harmony.UnpatchAll(harmony.Id);
             harmony = null;
             index.Clear();
         }
