@@ -23,7 +23,7 @@ public static class Scene
         if (dedicated) return;
         new GameObject("Main Camera").AddComponent<Camera>();
         var p = new GameObject("Player");
-        p.AddComponent<ZNetView>().m_persistent = false;
+        p.AddComponent<ZNetView>().GetZDO().Persistent = false; // players aren't kept in the world
         Player = p.AddComponent<Player>();
         Player.m_localPlayer = Player;
     }
