@@ -183,6 +183,7 @@ public class FeatureTests : Started
         Engine.Run(0.1f);
         Engine.Frame(0.2f);
         Assert.True(Logged("Hitch 200 ms: "));
+        Assert.True(Logged("physics steps"));
         Assert.Contains(HitchLog.Recent, l => l.Contains("Hitch 200 ms"));
         HitchLog.On.Value = false;
         Engine.Frame();
@@ -265,6 +266,13 @@ public class FeatureTests : Started
         AdaptiveRes.On.Value = false;
         Engine.Run(0.6f);
         Assert.Equal(1080u, UpscaledFrameBuffer.m_targetResolutionVertical);
+        AdaptiveRes.On.Value = true;
+        FrameTimingManager.GpuFrameTime = 25;
+        Engine.Run(0.6f);
+        UpscaledFrameBuffer.m_targetResolutionVertical = 900; // the player's own choice since
+        AdaptiveRes.On.Value = false;
+        Engine.Run(0.6f);
+        Assert.Equal(900u, UpscaledFrameBuffer.m_targetResolutionVertical);
         FrameTimingManager.GpuFrameTime = 0;
     }
 
