@@ -41,7 +41,7 @@ public static class SpreadLoading
                 {
                     if (have.ContainsKey(zdo)) continue;
                     if (clock.Elapsed.TotalMilliseconds >= budget) { waiting++; continue; }
-                    if (__instance.CreateObject(zdo) == null) continue;
+                    __instance.CreateObject(zdo);
                 }
             Waiting = waiting;
             return false;

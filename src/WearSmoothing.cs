@@ -60,6 +60,7 @@ public class WearSmoothing : MonoBehaviour
 
         if (!Plugin.SmoothWear.Value)
         {
+            LastFrameMs = 0;
             // The wear pass as vanilla runs it: all pieces in one frame once a second.
             wearTimer += dt;
             if (wearTimer < 1f) return;
