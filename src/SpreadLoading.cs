@@ -22,16 +22,13 @@ public static class SpreadLoading
             new ConfigDescription("Most time a frame spends creating objects.", new AcceptableValueRange<float>(2f, 20f)));
     }
 
-    private static readonly AccessTools.FieldRef<ZNetScene, Dictionary<ZDO, ZNetView>> Instances =
-        AccessTools.FieldRefAccess<ZNetScene, Dictionary<ZDO, ZNetView>>("m_instances");
-
     [HarmonyPatch(typeof(ZNetScene), "CreateObjects")]
     private static class Spread
     {
         private static bool Prefix(ZNetScene __instance, List<ZDO> currentNearObjects, List<ZDO> currentDistantObjects)
         {
             if (!On.Value) { Waiting = 0; return true; }
-            var have = Instances(__instance);
+            var have = ServerSim.Instances(__instance);
             var clock = Stopwatch.StartNew();
             double budget = Budget.Value;
             int waiting = 0;
