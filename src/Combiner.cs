@@ -292,6 +292,7 @@ public class Combiner : MonoBehaviour
                 var inLod = new HashSet<Renderer>();
                 if (lg != null)
                 {
+                    bool whole = true;
                     LOD[] lods = lg.GetLODs();
                     float scale = Mathf.Max(.5f, lg.size * Mathf.Max(lg.transform.lossyScale.x, lg.transform.lossyScale.y, lg.transform.lossyScale.z));
                     for (int i = 0; i < lods.Length; i++)
@@ -302,12 +303,14 @@ public class Combiner : MonoBehaviour
                             if (r == null) continue;
                             inLod.Add(r);
                             if (r is MeshRenderer mr && Add(groups, mr, i, toLocal, w)) { hide.Add(r); made = true; }
+                            else whole = false;
                         }
                         while (perLevel.Count <= i) perLevel.Add(new List<float>());
                         perLevel[i].Add(lods[i].screenRelativeTransitionHeight / scale);
                     }
                     use = Mathf.Max(use, lods.Length);
-                    fades.Add(lg);
+                    // A group with a renderer left out keeps choosing that renderer's level.
+                    if (whole) fades.Add(lg);
                     if (lods.Length > 0) highest.Add((w, lods[lods.Length - 1].renderers, lods.Length));
                 }
                 // Parts the LODGroup doesn't control are drawn at the finest level.

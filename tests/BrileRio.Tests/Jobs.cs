@@ -106,6 +106,29 @@ public class JobTests : Started
     }
 
     [Fact]
+    public void CombinerTurnsOffOnlyLodGroupsItDrawsWhole()
+    {
+        LODGroup Tower(Vector3 at, Material glass)
+        {
+            var tower = Object.Instantiate(Scene.PiecePrefab("tower", 2f), at, Quaternion.identity);
+            var top = new GameObject("top");
+            top.transform.SetParent(tower.transform, false);
+            top.AddComponent<MeshFilter>().sharedMesh = tower.GetComponent<MeshFilter>().sharedMesh;
+            var far = top.AddComponent<MeshRenderer>();
+            far.sharedMaterial = glass;
+            var lg = tower.AddComponent<LODGroup>();
+            lg.SetLODs([new LOD(0.5f, [tower.GetComponent<MeshRenderer>()]), new LOD(0.1f, [far])]);
+            return lg;
+        }
+        var plain = Tower(new Vector3(40, 0, 40), new Material { name = "stone" });
+        var glassy = Tower(new Vector3(44, 0, 40), new Material { name = "glass", renderQueue = 3000 });
+        Plugin.CombineMeshes.Value = true;
+        Engine.Run(3f);
+        Assert.Equal(2, Combiner.CombinedPieces);
+        Assert.Equal((false, true), (plain.enabled, glassy.enabled));
+    }
+
+    [Fact]
     public void CombinerShowsRealPiecesNearABuildingPlayer()
     {
         Scene.Build(Scene.PiecePrefab("wall", 2f), new Vector3(4, 0, 4), 9);
