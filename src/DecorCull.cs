@@ -53,13 +53,14 @@ public class DecorCull : MonoBehaviour
         var i = new Info { Size = -1 };
         // Light can be on while hidden, and a lantern's mesh is small. Anything that
         // moves is never hidden. Only the mesh bounds - a projection with its parent
-        // scaled down would read small while drawing colour far past it.
+        // scaled down would read small while drawing colour far past it. Inactive state meshes
+        // (worn, broken) report empty bounds at the world origin, so only active ones count.
         if (w.GetComponentInChildren<Light>(true) == null
             && w.GetComponentInParent<Rigidbody>() == null)
         {
             Bounds b = default;
             bool any = false;
-            foreach (var r in w.GetComponentsInChildren<MeshRenderer>(true))
+            foreach (var r in w.GetComponentsInChildren<MeshRenderer>(false))
             {
                 if (any) b.Encapsulate(r.bounds);
                 else { b = r.bounds; any = true; }

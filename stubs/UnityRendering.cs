@@ -80,10 +80,12 @@ namespace UnityEngine
 
         public bool HasPropertyBlock() => propertyBlock;
 
+        /// <summary>World bounds; empty at the origin while the object is inactive, as Unity reports them.</summary>
         public Bounds bounds
         {
             get
             {
+                if (!gameObject.activeInHierarchy) return default;
                 var mesh = GetComponent<MeshFilter>()?.sharedMesh;
                 Bounds local = mesh != null ? mesh.bounds : default;
                 return new Bounds(transform.position + Vector3.Scale(local.center, transform.lossyScale),

@@ -198,7 +198,13 @@ public class JobTests : Started
     [Fact]
     public void DecorCullHidesDistantSmallPieces()
     {
-        Scene.Build(Scene.PiecePrefab("cup", 0.5f), new Vector3(100, 0, 0), 1);
+        var cupPrefab = Scene.PiecePrefab("cup", 0.5f);
+        var worn = new GameObject("worn"); // the worn look, shown once damaged
+        worn.transform.SetParent(cupPrefab.transform, false);
+        worn.AddComponent<MeshFilter>().sharedMesh = cupPrefab.GetComponent<MeshFilter>().sharedMesh;
+        worn.AddComponent<MeshRenderer>();
+        worn.SetActive(false);
+        Scene.Build(cupPrefab, new Vector3(100, 0, 0), 1);
         Scene.Build(Scene.PiecePrefab("wall", 3f), new Vector3(100, 0, 0), 1);
         DecorCull.On.Value = true;
         Engine.Frame();
