@@ -12,9 +12,10 @@ public static class IdlePhysics
 {
     public static ConfigEntry<bool> On;
     public static ConfigEntry<float> Distance;
-    // how many rested during the last frame, for the overlay
-    public static int Resting;
-    private static int restingCount, countFrame;
+    // how many rested during the last frame, for the overlay; 0 once a fixed step rests nothing
+    public static int Resting => noteAt == Time.fixedTime ? resting : 0;
+    private static int resting, restingCount, countFrame;
+    private static float noteAt;
 
     public static void Init(ConfigFile c)
     {
@@ -51,11 +52,12 @@ public static class IdlePhysics
         // The stepping runs more than once a frame; show the most recent whole frame.
         if (countFrame != Time.frameCount)
         {
-            Resting = restingCount;
+            resting = restingCount;
             restingCount = 0;
             countFrame = Time.frameCount;
         }
         restingCount++;
+        noteAt = Time.fixedTime;
     }
 
     // Only owned, empty, upright ships rest; ships in the Ashlands keep running.

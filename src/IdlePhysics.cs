@@ -21,7 +21,7 @@ public static class IdlePhysics
     public static ConfigEntry<bool> On = null!;
     public static ConfigEntry<float> Distance = null!;
 
-    public static int Resting; // overlay fed
+    public static int Resting => noteAt == Time.fixedTime ? resting : 0; // overlay fed
 
     // An empty ship and a floating log or item far from you: a still one is put to sleep instead of
     // simulating the waves.
@@ -75,19 +75,21 @@ public static class IdlePhysics
     // next frame's count starts.
     public static void Note()
     {
-        // Resting holds the count of the last earlier frame that had any call; frames with no call
-        // leave it unchanged. Calls from several fixed steps in one frame all add to the same
-        // count.
+        // Resting holds the count of the last earlier frame that had any call, and reads 0 once a
+        // fixed step has passed with no call. Calls from several fixed steps in one frame all add
+        // to the same count.
         if (countFrame != Time.frameCount)
         {
-            Resting = restingCount;
+            resting = restingCount;
             restingCount = 0;
             countFrame = Time.frameCount;
         }
         restingCount++;
+        noteAt = Time.fixedTime;
     }
 
-    private static int restingCount, countFrame;
+    private static int resting, restingCount, countFrame;
+    private static float noteAt;
 
     [HarmonyPatch(typeof(Ship), nameof(Ship.CustomFixedUpdate))]
     private static class RestShip
