@@ -81,6 +81,14 @@ public class Benchmark : MonoBehaviour
         }
     }
 
+    // Quitting during the second half puts back what it switched off, as the end of a run does.
+    private void OnDestroy()
+    {
+        if (phase != Phase.WarmB && phase != Phase.MeasureB) return;
+        foreach (KeyValuePair<ConfigEntry<bool>, bool> p in had) if (p.Key != Preset.LowSpec) p.Key.Value = p.Value;
+        Plugin.WearCycle.Value = hadCycle;
+    }
+
     private void Begin()
     {
         phase = Phase.WarmA; until = Time.unscaledTime + 3f; frames.Clear();
