@@ -8,7 +8,7 @@ using UnityEngine.Rendering;
 namespace BrileRio;
 
 /// <summary>
-/// Groups Bravilor's pieces into areas and draws each area as a few big meshes.
+/// Groups Runeheim's pieces into areas and draws each area as a few big meshes.
 ///
 /// It displays, and nothing else. What a piece is, and what it does when built,
 /// damaged or burnt, stays exactly where it is.

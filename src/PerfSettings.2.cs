@@ -1,11 +1,11 @@
 using BepInEx.Configuration;
-using BravilorCore;
+using RuneheimCore;
 using System;
 
 namespace BrileRio;
 
 /// <summary>
-/// The in-game settings page, registered with Bravilor Core.
+/// The in-game settings page, registered with RuneheimCore.
 /// </summary>
 public static class PerfSettings
 {
