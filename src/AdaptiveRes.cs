@@ -77,7 +77,7 @@ public class AdaptiveRes : MonoBehaviour
         // Re-reading whenever Target differs from what we wrote takes the player's own change as
         // the new baseline.
         if (!applied || Target != set) saved = Target;            // whatever the player has chosen to start with
-        uint native = saved == uint.MaxValue ? (uint)Screen.height : (uint)Math.Min(saved, (uint)Screen.height);
+        uint native = saved == uint.MaxValue ? (uint)Screen.height : Math.Min(saved, (uint)Screen.height);
         // For example, with a 1080-pixel screen, saved at 1080 and s at 0.9, want is 972. It is
         // never below 240, and at full scale the original value goes back exactly.
         uint want = s >= 0.999f ? saved : (uint)Mathf.Max(240, Mathf.RoundToInt(native * s));

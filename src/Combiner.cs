@@ -277,7 +277,6 @@ public class Combiner : MonoBehaviour
         var fades = new List<LODGroup>();
         Vector3 origin = new Vector3(c.Key.x * size, 0, c.Key.y * size);
         Matrix4x4 toLocal = Matrix4x4.Translate(-origin);
-        int count = 0;
         try
         {
             var perLevel = new List<List<float>>();
@@ -286,7 +285,6 @@ public class Combiner : MonoBehaviour
             foreach (var w in c.Pieces)
             {
                 if (w == null || Why(w) != null) continue;
-                bool made = false;
 
                 var lg = w.GetComponentInChildren<LODGroup>(true);
                 var inLod = new HashSet<Renderer>();
@@ -302,7 +300,7 @@ public class Combiner : MonoBehaviour
                         {
                             if (r == null) continue;
                             inLod.Add(r);
-                            if (r is MeshRenderer mr && Add(groups, mr, i, toLocal, w)) { hide.Add(r); made = true; }
+                            if (r is MeshRenderer mr && Add(groups, mr, i, toLocal, w)) hide.Add(r);
                             else whole = false;
                         }
                         while (perLevel.Count <= i) perLevel.Add(new List<float>());
@@ -315,9 +313,7 @@ public class Combiner : MonoBehaviour
                 }
                 // Parts the LODGroup doesn't control are drawn at the finest level.
                 foreach (var r in w.GetComponentsInChildren<MeshRenderer>(false))
-                    if (!inLod.Contains(r) && Add(groups, r, -1, toLocal, w)) { hide.Add(r); made = true; }
-
-                if (made) count++;
+                    if (!inLod.Contains(r) && Add(groups, r, -1, toLocal, w)) hide.Add(r);
             }
             // A piece with fewer levels than the others draws its last level in the
             // levels it doesn't have.

@@ -152,10 +152,9 @@ public static class MachineChecks
                 // Acts only when the game moved the update time, meaning it just ran an update,
                 // and the plant is far.
                 if (__instance == null || PlantNext(__instance) == __state || !Far(__instance)) return;
-                ref float next = ref PlantNext(__instance);
                 // Every 4 adds 30 s on top of the game's 10 s step, so the next update comes about
                 // 40 s after this one.
-                next += (Every.Value - 1) * 10f; // updates normally run every 10 s
+                PlantNext(__instance) += (Every.Value - 1) * 10f; // updates normally run every 10 s
             }
             catch { }
         }

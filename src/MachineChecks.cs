@@ -55,8 +55,7 @@ public static class MachineChecks
                 if (__instance == null || PlantNext(__instance) == __state) return;
                 if (!Far(__instance)) return;
                 // A distant crop that just checked waits longer before its next check.
-                ref float next = ref PlantNext(__instance);
-                next += (Every.Value - 1) * 10f;
+                PlantNext(__instance) += (Every.Value - 1) * 10f;
             }
             catch { }
         }
