@@ -381,7 +381,7 @@ public class Overlay : MonoBehaviour
         else
             s.AppendLine("Combined meshes: off");
         // The other savings, counted plainly when on; off ones are left out of the line.
-        var parts = new System.Collections.Generic.List<string>();
+        var parts = new List<string>();
         if (LightLimiter.On.Value) parts.Add($"lights {LightLimiter.MaxLights.Value}/{LightLimiter.MaxShadows.Value} shadows");
         if (DecorCull.On.Value) parts.Add($"small pieces hidden {DecorCull.HiddenCount}");
         if (FireSmoke.LimitSmoke.Value) parts.Add($"smoke {Smoke.GetTotalSmoke()}/{FireSmoke.MaxSmoke.Value}");

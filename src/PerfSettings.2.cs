@@ -18,8 +18,8 @@ public static class PerfSettings
         var p = RhSettings.AddPage("rp_performance", "BrileRio", "Mods", 110);
         p.Info("Every feature starts off. F10 shows the performance overlay, F11 runs a benchmark (in game).");
 
-        BepInEx.Configuration.ConfigEntry<T> E<T>(string s, string k)
-        { if (!cfg.TryGetEntry(new ConfigDefinition(s, k), out BepInEx.Configuration.ConfigEntry<T> e)) return null; return e; }
+        ConfigEntry<T> E<T>(string s, string k)
+        { if (!cfg.TryGetEntry(new ConfigDefinition(s, k), out ConfigEntry<T> e)) return null; return e; }
         void Toggle(string s, string k, string title, Func<bool> active = null, bool indent = false)
         { var e = E<bool>(s, k); if (e != null) p.Toggle(e, title, null, active, indent); }
         void Slide(string s, string k, string title, float min, float max, Func<float, string> fmt, Func<bool> active, bool indent = true)

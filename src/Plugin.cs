@@ -47,7 +47,7 @@ namespace BrileRio
             Log = Logger;
             // Translation files come from a translations folder beside the plugin's DLL, whose
             // path Info.Location gives.
-            RhLoc.AddFolder(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Info.Location), "translations"));
+            RhLoc.AddFolder(Path.Combine(Path.GetDirectoryName(Info.Location), "translations"));
 
             OverlayKey = Config.Bind("General", "Overlay key", new KeyboardShortcut(KeyCode.F10),
                 "Shows the performance overlay.");
