@@ -49,7 +49,7 @@ public class AnimThrottle : MonoBehaviour
         float far = Distance.Value * Distance.Value;
         int every = Every.Value;
         int frame = Time.frameCount, n = 0;
-        float steps = Time.deltaTime;
+        float dt = Time.deltaTime;
 
         foreach (Character c in Character.GetAllCharacters())
         {
@@ -63,7 +63,7 @@ public class AnimThrottle : MonoBehaviour
             if (slow != s.Slow) { if (slow) Stop(s); else Release(s); }
             if (!slow) continue;
             n++;
-            s.Time += steps;
+            s.Time += dt;
             // Adding the instance ID spreads creatures across different frames. With Every 3 at 60
             // FPS, each one steps once every three frames, by about 50 ms.
             if ((frame + c.GetInstanceID()) % every == 0) { s.Anim.Update(s.Time); s.Time = 0f; }
